@@ -15,7 +15,7 @@ namespace 将棋生主ランクNCV
 {
     public class RatingInfoPlugin : IPlugin
     {
-        private const string HOST = "https://rating.example/p/reating/";
+        private readonly string HOST = Environment.GetEnvironmentVariable("RATING_HOST") ?? "https://rating.example/p/reating/";
 
         private System.Timers.Timer timer;
         private bool first_timer = false;
