@@ -73,12 +73,16 @@ namespace 将棋生主ランクNCV
             Task.Factory.StartNew(() =>
             {
                 // comments is a busy flag shared by the hourly tick, the connect handler and the
-                // comment handler; a tick that finds it set does nothing rather than waiting.
-                if (comments)
+                // comment handler; a tick that finds it set does nothing rather than waiting. It is
+                // checked and set under the lock that the comment handler takes.
+                lock (commented_no_list)
                 {
-                    return;
+                    if (comments)
+                    {
+                        return;
+                    }
+                    comments = true;
                 }
-                comments = true;
                 try
                 {
                     // Both pages are fetched once here and their results discarded, before any
@@ -97,8 +101,7 @@ namespace 将棋生主ランクNCV
                     }
 
                     // Rows are matched with Contains, so an id that is a substring of another
-                    // streamer's row matches that row if it comes first; an empty id matches the
-                    // first row.
+                    // streamer's row matches that row if it comes first; an empty id matches no row.
                     string id = Form_Setting.Setting.login_id.Trim();
 
                     if (Form_Setting.Setting.is_auto_comment)
@@ -110,7 +113,7 @@ namespace 将棋生主ランクNCV
                         // is posted.
                         foreach (string rating_line in getHttp(HOST + "reating_ncv?" + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n'))
                         {
-                            if (rating_line.Contains(id))
+                            if (id != "" && rating_line.Contains(id))
                             {
                                 if (Form_Setting.Setting.is_perm && Form_Setting.Setting.is_owner)
                                 {
@@ -138,7 +141,7 @@ namespace 将棋生主ランクNCV
                         {
                             foreach (string rating_line in getHttp(HOST + "reating_ncv_all?" + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n'))
                             {
-                                if (rating_line.Contains(id))
+                                if (id != "" && rating_line.Contains(id))
                                 {
                                     if (Form_Setting.Setting.is_perm && Form_Setting.Setting.is_owner)
                                     {
@@ -176,8 +179,14 @@ namespace 将棋生主ランクNCV
             Task.Factory.StartNew(() =>
             {
                 // The flag is set without checking it first, so a connect always runs even if
-                // another task is busy, and the busy state is taken from a running task.
-                comments = true;
+                // another task is busy; it is cleared at the end only if it was clear here, so a
+                // running task keeps its busy state.
+                bool busy;
+                lock (commented_no_list)
+                {
+                    busy = comments;
+                    comments = true;
+                }
                 try
                 {
                     string id = Form_Setting.Setting.login_id.Trim();
@@ -205,7 +214,7 @@ namespace 将棋生主ランクNCV
                             .Replace("\r\n", "\n")
                             .Split('\n'))
                         {
-                            if (rating_line.Contains(id))
+                            if (id != "" && rating_line.Contains(id))
                             {
                                 if (Form_Setting.Setting.is_perm && Form_Setting.Setting.is_owner)
                                 {
@@ -233,7 +242,7 @@ namespace 将棋生主ランクNCV
                                 .Replace("\r\n", "\n")
                                 .Split('\n'))
                             {
-                                if (rating_line.Contains(id))
+                                if (id != "" && rating_line.Contains(id))
                                 {
                                     if (Form_Setting.Setting.is_perm && Form_Setting.Setting.is_owner)
                                     {
@@ -259,7 +268,8 @@ namespace 将棋生主ランクNCV
                 catch
                 {
                 }
-                comments = false;
+                if (!busy)
+                    comments = false;
                 return;
             });
         }
@@ -268,7 +278,8 @@ namespace 将棋生主ランクNCV
         {
             // Comment numbers are remembered only for one broadcast; the list is emptied on
             // disconnect so numbers reused by the next broadcast are answered again.
-            commented_no_list.Clear();
+            lock (commented_no_list)
+                commented_no_list.Clear();
         }
 
         List<string> commented_no_list = new List<string>();
@@ -284,158 +295,75 @@ namespace 将棋生主ランクNCV
 
                 Task.Factory.StartNew(() =>
                 {
-                    if (comments)
+                    // The list is locked both for itself, which tasks and a disconnect change at once, and
+                    // for the busy flag, so only one task can find the flag clear and set it.
+                    lock (commented_no_list)
                     {
-                        // While another task is busy, every comment in this batch is recorded as
-                        // already handled, so requests arriving during a post are dropped rather
-                        // than queued.
-                        foreach (NicoLibrary.NicoLiveData.LiveCommentData tmp in e.CommentDataList)
+                        if (comments)
                         {
-                            commented_no_list.Add(tmp.No);
+                            // While another task is busy, every comment in this batch is recorded as
+                            // already handled, so requests arriving during a post are dropped rather
+                            // than queued.
+                            foreach (NicoLibrary.NicoLiveData.LiveCommentData tmp in e.CommentDataList)
+                            {
+                                commented_no_list.Add(tmp.No);
+                            }
+                            return;
                         }
-                        return;
+                        comments = true;
                     }
-                    comments = true;
-
-                    // Only the last comment of a batch is examined; earlier comments in the same
-                    // event are never answered unless the busy branch above recorded them.
-                    NicoLibrary.NicoLiveData.LiveCommentData comment_data = e.CommentDataList[e.CommentDataList.Count - 1];
-
-                    bool commented = false;
-                    foreach (string tmp in commented_no_list)
+                    try
                     {
-                        if (tmp == comment_data.No)
+                        // Only the last comment of a batch is examined; earlier comments in the same
+                        // event are never answered unless the busy branch above recorded them.
+                        NicoLibrary.NicoLiveData.LiveCommentData comment_data = e.CommentDataList[e.CommentDataList.Count - 1];
+
+                        bool commented = false;
+                        lock (commented_no_list)
                         {
-                            commented = true;
-                            break;
+                            foreach (string tmp in commented_no_list)
+                            {
+                                if (tmp == comment_data.No)
+                                {
+                                    commented = true;
+                                    break;
+                                }
+                            }
                         }
-                    }
 
-                    if (commented)
-                    {
-                        comments = false;
-                        return;
-                    }
-
-                    string line = "";
-
-                    // Checks run from top 10 down to top 3 and from the named-rating form to the
-                    // own-rating form, so the first matching branch wins; the ten check must stay
-                    // before the others because these branches are exclusive.
-                    if (comment_data.Comment.Contains("トップ１０") || comment_data.Comment.Contains("トップ10") || comment_data.Comment.Contains("トップテン") ||
-                        comment_data.Comment.Contains("とっぷ１０") || comment_data.Comment.Contains("とっぷ10") || comment_data.Comment.Contains("とっぷてん"))
-                    {
-                        commented_no_list.Add(comment_data.No);
-                        string[] rating_lines = getHttp(HOST + "reating_ncv?" + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n');
-                        int count = 1;
-                        // Rows are posted in page order, so the first N rows are taken as the top
-                        // N; a trailing empty element after the final newline can be posted as a
-                        // blank line if the page has fewer rows than asked.
-                        foreach (string rating_line in rating_lines)
+                        if (commented)
                         {
-                            if (Form_Setting.Setting.is_perm && Form_Setting.Setting.is_owner)
-                            {
-                                line += "/perm ";
-                            }
-                            line += rating_line;
-                            // Sleeps 1.5 seconds before each post so the rows go out spaced apart;
-                            // ten rows keep the busy flag set for at least 15 seconds.
-                            System.Threading.Thread.Sleep(1500);
-                            if (Form_Setting.Setting.is_owner)
-                            {
-                                host.SendOwnerComment(line);
-                            }
-                            else
-                            {
-                                host.SendComment(line);
-                            }
-                            prev_comment_time = DateTime.Now;
-                            ++count;
-                            line = "";
-                            // count starts at 1 and is incremented after each post, so breaking at
-                            // count > 10 sends exactly 10 rows, for example 10 posts take count
-                            // from 1 to 11.
-                            if (count > 10)
-                                break;
+                            comments = false;
+                            return;
                         }
-                    }
-                    else if (comment_data.Comment.Contains("トップ５") || comment_data.Comment.Contains("トップ5") || comment_data.Comment.Contains("とっぷ５") || comment_data.Comment.Contains("とっぷ5"))
-                    {
-                        commented_no_list.Add(comment_data.No);
-                        // This URL differs from the others by a space before the tick count.
-                        string[] rating_lines = getHttp(HOST + "reating_ncv? " + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n');
-                        int count = 1;
-                        foreach (string rating_line in rating_lines)
-                        {
-                            if (Form_Setting.Setting.is_perm && Form_Setting.Setting.is_owner)
-                            {
-                                line += "/perm ";
-                            }
-                            line += rating_line;
-                            System.Threading.Thread.Sleep(1500);
-                            if (Form_Setting.Setting.is_owner)
-                            {
-                                host.SendOwnerComment(line);
-                            }
-                            else
-                            {
-                                host.SendComment(line);
-                            }
-                            prev_comment_time = DateTime.Now;
-                            ++count;
-                            line = "";
-                            if (count > 5)
-                                break;
-                        }
-                    }
-                    else if (comment_data.Comment.Contains("トップ３") || comment_data.Comment.Contains("トップ3") || comment_data.Comment.Contains("とっぷ３") || comment_data.Comment.Contains("とっぷ3"))
-                    {
-                        commented_no_list.Add(comment_data.No);
-                        string[] rating_lines = getHttp(HOST + "reating_ncv?" + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n');
-                        int count = 1;
-                        foreach (string rating_line in rating_lines)
-                        {
-                            if (Form_Setting.Setting.is_perm && Form_Setting.Setting.is_owner)
-                            {
-                                line += "/perm ";
-                            }
-                            line += rating_line;
-                            System.Threading.Thread.Sleep(1500);
-                            if (Form_Setting.Setting.is_owner)
-                            {
-                                host.SendOwnerComment(line);
-                            }
-                            else
-                            {
-                                host.SendComment(line);
-                            }
-                            prev_comment_time = DateTime.Now;
-                            ++count;
-                            line = "";
-                            if (count > 3)
-                                break;
-                        }
-                    }
-                    else if (comment_data.Comment.Contains("の現在レート") || comment_data.Comment.Contains("の現在のレート") || comment_data.Comment.Contains("の現在ランク") || comment_data.Comment.Contains("の現在のランク") ||
-                        (comment_data.Comment.Contains("のレート") && !comment_data.Comment.Contains("現在のレート") && !comment_data.Comment.Contains("主の")) ||
-                        (comment_data.Comment.Contains("のランク") && !comment_data.Comment.Contains("現在のランク") && !comment_data.Comment.Contains("主の")))
-                    {
-                        commented_no_list.Add(comment_data.No);
-                        // Strips the question phrasing so only the name remains, for example
-                        // "山田のレートは？" becomes "山田"; longer phrases are removed before their shorter
-                        // parts so they are not cut apart first. If nothing remains, the empty
-                        // search matches the first row.
-                        string rating_to_search = comment_data.Comment.Replace("の現在レートは？", "").Replace("の現在のレートは？", "").Replace("の現在ランクは？", "").Replace("の現在のランクは？", "").Replace("現在の", "").Replace("現在", "").Replace("主の", "").Replace("のレートは？", "").Replace("のレートは？", "").Replace("のランクは？", "").Replace("のランクは？", "").Replace("のレートは", "").Replace("のレートは", "").Replace("のランクは", "").Replace("のランクは", "").Replace("のレート", "").Replace("のレート", "").Replace("のランク", "").Replace("のランク", "").Replace("は？", "").Replace("？", "").Trim();
 
-                        foreach (string rating_line in getHttp(HOST + "reating_ncv?" + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n'))
+                        string line = "";
+
+                        // Checks run from top 10 down to top 3 and from the named-rating form to the
+                        // own-rating form, so the first matching branch wins; the ten check must stay
+                        // before the others because these branches are exclusive.
+                        if (comment_data.Comment.Contains("トップ１０") || comment_data.Comment.Contains("トップ10") || comment_data.Comment.Contains("トップテン") ||
+                            comment_data.Comment.Contains("とっぷ１０") || comment_data.Comment.Contains("とっぷ10") || comment_data.Comment.Contains("とっぷてん"))
                         {
-                            if (rating_line.Contains(rating_to_search))
+                            lock (commented_no_list)
+                                commented_no_list.Add(comment_data.No);
+                            string[] rating_lines = getHttp(HOST + "reating_ncv?" + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n');
+                            int count = 1;
+                            // Rows are posted in page order, so the first N rows are taken as the top
+                            // N; empty rows, such as the one after the final newline or the whole of a
+                            // page that failed to load, are skipped.
+                            foreach (string rating_line in rating_lines)
                             {
+                                if (rating_line.Trim() == "")
+                                    continue;
                                 if (Form_Setting.Setting.is_perm && Form_Setting.Setting.is_owner)
                                 {
                                     line += "/perm ";
                                 }
                                 line += rating_line;
+                                // Sleeps 1.5 seconds before each post so the rows go out spaced apart;
+                                // ten rows keep the busy flag set for at least 15 seconds.
+                                System.Threading.Thread.Sleep(1500);
                                 if (Form_Setting.Setting.is_owner)
                                 {
                                     host.SendOwnerComment(line);
@@ -445,15 +373,91 @@ namespace 将棋生主ランクNCV
                                     host.SendComment(line);
                                 }
                                 prev_comment_time = DateTime.Now;
-                                break;
+                                ++count;
+                                line = "";
+                                // count starts at 1 and is incremented after each post, so breaking at
+                                // count > 10 sends exactly 10 rows, for example 10 posts take count
+                                // from 1 to 11.
+                                if (count > 10)
+                                    break;
                             }
                         }
-
-                        // The second page is searched only when no row on the first page held the
-                        // name.
-                        if (line == "")
+                        else if (comment_data.Comment.Contains("トップ５") || comment_data.Comment.Contains("トップ5") || comment_data.Comment.Contains("とっぷ５") || comment_data.Comment.Contains("とっぷ5"))
                         {
-                            foreach (string rating_line in getHttp(HOST + "reating_ncv_all?" + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n'))
+                            lock (commented_no_list)
+                                commented_no_list.Add(comment_data.No);
+                            // This URL differs from the others by a space before the tick count.
+                            string[] rating_lines = getHttp(HOST + "reating_ncv? " + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n');
+                            int count = 1;
+                            foreach (string rating_line in rating_lines)
+                            {
+                                if (rating_line.Trim() == "")
+                                    continue;
+                                if (Form_Setting.Setting.is_perm && Form_Setting.Setting.is_owner)
+                                {
+                                    line += "/perm ";
+                                }
+                                line += rating_line;
+                                System.Threading.Thread.Sleep(1500);
+                                if (Form_Setting.Setting.is_owner)
+                                {
+                                    host.SendOwnerComment(line);
+                                }
+                                else
+                                {
+                                    host.SendComment(line);
+                                }
+                                prev_comment_time = DateTime.Now;
+                                ++count;
+                                line = "";
+                                if (count > 5)
+                                    break;
+                            }
+                        }
+                        else if (comment_data.Comment.Contains("トップ３") || comment_data.Comment.Contains("トップ3") || comment_data.Comment.Contains("とっぷ３") || comment_data.Comment.Contains("とっぷ3"))
+                        {
+                            lock (commented_no_list)
+                                commented_no_list.Add(comment_data.No);
+                            string[] rating_lines = getHttp(HOST + "reating_ncv?" + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n');
+                            int count = 1;
+                            foreach (string rating_line in rating_lines)
+                            {
+                                if (rating_line.Trim() == "")
+                                    continue;
+                                if (Form_Setting.Setting.is_perm && Form_Setting.Setting.is_owner)
+                                {
+                                    line += "/perm ";
+                                }
+                                line += rating_line;
+                                System.Threading.Thread.Sleep(1500);
+                                if (Form_Setting.Setting.is_owner)
+                                {
+                                    host.SendOwnerComment(line);
+                                }
+                                else
+                                {
+                                    host.SendComment(line);
+                                }
+                                prev_comment_time = DateTime.Now;
+                                ++count;
+                                line = "";
+                                if (count > 3)
+                                    break;
+                            }
+                        }
+                        else if (comment_data.Comment.Contains("の現在レート") || comment_data.Comment.Contains("の現在のレート") || comment_data.Comment.Contains("の現在ランク") || comment_data.Comment.Contains("の現在のランク") ||
+                            (comment_data.Comment.Contains("のレート") && !comment_data.Comment.Contains("現在のレート") && !comment_data.Comment.Contains("主の")) ||
+                            (comment_data.Comment.Contains("のランク") && !comment_data.Comment.Contains("現在のランク") && !comment_data.Comment.Contains("主の")))
+                        {
+                            lock (commented_no_list)
+                                commented_no_list.Add(comment_data.No);
+                            // Strips the question phrasing so only the name remains, for example
+                            // "山田のレートは？" becomes "山田"; longer phrases are removed before their shorter
+                            // parts so they are not cut apart first. If nothing remains, the empty
+                            // search matches the first row.
+                            string rating_to_search = comment_data.Comment.Replace("の現在レートは？", "").Replace("の現在のレートは？", "").Replace("の現在ランクは？", "").Replace("の現在のランクは？", "").Replace("現在の", "").Replace("現在", "").Replace("主の", "").Replace("のレートは？", "").Replace("のレートは？", "").Replace("のランクは？", "").Replace("のランクは？", "").Replace("のレートは", "").Replace("のレートは", "").Replace("のランクは", "").Replace("のランクは", "").Replace("のレート", "").Replace("のレート", "").Replace("のランク", "").Replace("のランク", "").Replace("は？", "").Replace("？", "").Trim();
+
+                            foreach (string rating_line in getHttp(HOST + "reating_ncv?" + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n'))
                             {
                                 if (rating_line.Contains(rating_to_search))
                                 {
@@ -474,39 +478,42 @@ namespace 将棋生主ランクNCV
                                     break;
                                 }
                             }
-                        }
-                    }
-                    else if (comment_data.Comment.Contains("現在ランク") || comment_data.Comment.Contains("現在のランク") || comment_data.Comment.Contains("現在レート") || comment_data.Comment.Contains("現在のレート") || comment_data.Comment.Contains("レートは") || comment_data.Comment.Contains("ランクは") )
-                    {
-                        commented_no_list.Add(comment_data.No);
 
-                        foreach (string rating_line in getHttp(HOST + "reating_ncv?" + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n'))
-                        {
-                            if (rating_line.Contains(Form_Setting.Setting.login_id.Trim()))
+                            // The second page is searched only when no row on the first page held the
+                            // name.
+                            if (line == "")
                             {
-                                if (Form_Setting.Setting.is_perm && Form_Setting.Setting.is_owner)
+                                foreach (string rating_line in getHttp(HOST + "reating_ncv_all?" + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n'))
                                 {
-                                    line += "/perm ";
+                                    if (rating_line.Contains(rating_to_search))
+                                    {
+                                        if (Form_Setting.Setting.is_perm && Form_Setting.Setting.is_owner)
+                                        {
+                                            line += "/perm ";
+                                        }
+                                        line += rating_line;
+                                        if (Form_Setting.Setting.is_owner)
+                                        {
+                                            host.SendOwnerComment(line);
+                                        }
+                                        else
+                                        {
+                                            host.SendComment(line);
+                                        }
+                                        prev_comment_time = DateTime.Now;
+                                        break;
+                                    }
                                 }
-                                line += rating_line;
-                                if (Form_Setting.Setting.is_owner)
-                                {
-                                    host.SendOwnerComment(line);
-                                }
-                                else
-                                {
-                                    host.SendComment(line);
-                                }
-                                prev_comment_time = DateTime.Now;
-                                break;
                             }
                         }
-
-                        if (line == "")
+                        else if (comment_data.Comment.Contains("現在ランク") || comment_data.Comment.Contains("現在のランク") || comment_data.Comment.Contains("現在レート") || comment_data.Comment.Contains("現在のレート") || comment_data.Comment.Contains("レートは") || comment_data.Comment.Contains("ランクは") )
                         {
-                            foreach (string rating_line in getHttp(HOST + "reating_ncv_all?" + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n'))
+                            lock (commented_no_list)
+                                commented_no_list.Add(comment_data.No);
+
+                            foreach (string rating_line in getHttp(HOST + "reating_ncv?" + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n'))
                             {
-                                if (rating_line.Contains(Form_Setting.Setting.login_id.Trim()))
+                                if (Form_Setting.Setting.login_id.Trim() != "" && rating_line.Contains(Form_Setting.Setting.login_id.Trim()))
                                 {
                                     if (Form_Setting.Setting.is_perm && Form_Setting.Setting.is_owner)
                                     {
@@ -525,11 +532,39 @@ namespace 将棋生主ランクNCV
                                     break;
                                 }
                             }
+
+                            if (line == "")
+                            {
+                                foreach (string rating_line in getHttp(HOST + "reating_ncv_all?" + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n'))
+                                {
+                                    if (Form_Setting.Setting.login_id.Trim() != "" && rating_line.Contains(Form_Setting.Setting.login_id.Trim()))
+                                    {
+                                        if (Form_Setting.Setting.is_perm && Form_Setting.Setting.is_owner)
+                                        {
+                                            line += "/perm ";
+                                        }
+                                        line += rating_line;
+                                        if (Form_Setting.Setting.is_owner)
+                                        {
+                                            host.SendOwnerComment(line);
+                                        }
+                                        else
+                                        {
+                                            host.SendComment(line);
+                                        }
+                                        prev_comment_time = DateTime.Now;
+                                        break;
+                                    }
+                                }
+                            }
                         }
                     }
-                    // Reached only when the task body completes; an exception inside the task
-                    // leaves comments set, which makes every later request take the busy branch.
-                    comments = false;
+                    finally
+                    {
+                        // Also reached when the task body throws, such as on a failed send, so the busy
+                        // flag is never left set.
+                        comments = false;
+                    }
                     return;
                 });
             }
@@ -548,7 +583,11 @@ namespace 将棋生主ランクNCV
                 // The page is read as Shift_JIS; any failure, including a network error or
                 // non-success status, returns an empty string, which splits into one empty row and
                 // so matches nothing but an empty search.
-                return new StreamReader(((HttpWebResponse)httpWR.GetResponse()).GetResponseStream(), System.Text.Encoding.GetEncoding("shift_jis")).ReadToEnd();
+                using (HttpWebResponse response = (HttpWebResponse)httpWR.GetResponse())
+                using (StreamReader reader = new StreamReader(response.GetResponseStream(), System.Text.Encoding.GetEncoding("shift_jis")))
+                {
+                    return reader.ReadToEnd();
+                }
             }
             catch (Exception)
             {

@@ -146,11 +146,26 @@ public class RatingInfoPluginTests
         Assert.Equal(new[] { "comment: 120位 田中一郎 R1200" }, Posts(1));
     }
 
-    [Fact]
-    public void Current_rating_posts_the_own_row()
+    class FailingWriter : StringWriter
     {
+        public readonly ManualResetEventSlim Written = new ManualResetEventSlim();
+        public override void WriteLine(string value) { Written.Set(); throw new IOException("send failed"); }
+    }
+
+    [Fact]
+    public void Current_rating_posts_the_own_row_also_after_a_failed_send()
+    {
+        FailingWriter failing = new FailingWriter();
+        Console.SetOut(failing);
         host.Comment("1", "現在のレートは？");
-        Assert.Equal(new[] { "comment: 3位 中村五郎 R1750" }, Posts(1));
+        Assert.True(failing.Written.Wait(10000));
+        Console.SetOut(console);
+        for (int no = 2; Lines().Count == 0 && no < 50; no++)
+        {
+            host.Comment(no.ToString(), "現在のレートは？");
+            Thread.Sleep(200);
+        }
+        Assert.Equal("comment: 3位 中村五郎 R1750", Posts(1).FirstOrDefault());
     }
 
     [Fact]
