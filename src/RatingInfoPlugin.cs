@@ -510,10 +510,11 @@ namespace 将棋生主ランクNCV
                         {
                             lock (commented_no_list)
                                 commented_no_list.Add(comment_data.No);
+                            string id = Form_Setting.Setting.login_id.Trim();
 
                             foreach (string rating_line in getHttp(HOST + "reating_ncv?" + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n'))
                             {
-                                if (Form_Setting.Setting.login_id.Trim() != "" && rating_line.Contains(Form_Setting.Setting.login_id.Trim()))
+                                if (id != "" && rating_line.Contains(id))
                                 {
                                     if (Form_Setting.Setting.is_perm && Form_Setting.Setting.is_owner)
                                     {
@@ -537,7 +538,7 @@ namespace 将棋生主ランクNCV
                             {
                                 foreach (string rating_line in getHttp(HOST + "reating_ncv_all?" + System.Environment.TickCount).Replace("\r\n", "\n").Split('\n'))
                                 {
-                                    if (Form_Setting.Setting.login_id.Trim() != "" && rating_line.Contains(Form_Setting.Setting.login_id.Trim()))
+                                    if (id != "" && rating_line.Contains(id))
                                     {
                                         if (Form_Setting.Setting.is_perm && Form_Setting.Setting.is_owner)
                                         {
