@@ -52,14 +52,14 @@ namespace 将棋生主ランクNCV
             if (timer == null)
             {
                 timer = new System.Timers.Timer();
-                timer.Elapsed += new System.Timers.ElapsedEventHandler(ThreadingTimerCallback);
+                timer.Elapsed += new System.Timers.ElapsedEventHandler(timer_Elapsed);
                 timer.Interval = 1000 * 60 * 60; // 1時間
                 timer.Start();
                 first_timer = true;
             }
         }
 
-        private void ThreadingTimerCallback(Object sender,System.Timers.ElapsedEventArgs e)
+        private void timer_Elapsed(Object sender,System.Timers.ElapsedEventArgs e)
         {
             // System.Timers.Timer does not fire on Start, so the first Elapsed comes one hour
             // after AutoRun; that first tick is skipped, so the first hourly post comes two hours

@@ -118,7 +118,7 @@ public class RatingInfoPluginTests
     public void Hourly_tick_skips_the_first_tick_then_posts_the_own_row()
     {
         Form_Setting.Setting.is_update = true;
-        MethodInfo tick = typeof(RatingInfoPlugin).GetMethod("ThreadingTimerCallback", BindingFlags.NonPublic | BindingFlags.Instance);
+        MethodInfo tick = typeof(RatingInfoPlugin).GetMethod("timer_Elapsed", BindingFlags.NonPublic | BindingFlags.Instance);
         tick.Invoke(plugin, new object[] { null, null });
         Assert.Empty(Posts(1, 1000));
         tick.Invoke(plugin, new object[] { null, null });
