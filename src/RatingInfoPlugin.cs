@@ -20,7 +20,7 @@ namespace 将棋生主ランクNCV
         private System.Timers.Timer timer;
         private bool first_timer = false;
 
-        private bool comments = false;
+        private bool commenting = false;
 
         public IPluginHost Host { get { return host; } set { host = value; } }
         public string Name { get { return "将棋生主ランクNCV"; } }
@@ -72,16 +72,16 @@ namespace 将棋生主ランクNCV
 
             Task.Factory.StartNew(() =>
             {
-                // comments is a busy flag shared by the hourly tick, the connect handler and the
+                // commenting is a busy flag shared by the hourly tick, the connect handler and the
                 // comment handler; a tick that finds it set does nothing rather than waiting. It is
                 // checked and set under the lock that the comment handler takes.
                 lock (commented_no_list)
                 {
-                    if (comments)
+                    if (commenting)
                     {
                         return;
                     }
-                    comments = true;
+                    commenting = true;
                 }
                 try
                 {
@@ -96,7 +96,7 @@ namespace 将棋生主ランクNCV
                     // at the end.
                     if (!Form_Setting.Setting.is_update)
                     {
-                        comments = false;
+                        commenting = false;
                         return;
                     }
 
@@ -170,7 +170,7 @@ namespace 将棋生主ランクNCV
                 }
                 // Reached after both success and a swallowed exception, so the busy flag is never
                 // left set by a failure inside the try.
-                comments = false;
+                commenting = false;
             });
         }
 
@@ -184,8 +184,8 @@ namespace 将棋生主ランクNCV
                 bool busy;
                 lock (commented_no_list)
                 {
-                    busy = comments;
-                    comments = true;
+                    busy = commenting;
+                    commenting = true;
                 }
                 try
                 {
@@ -269,7 +269,7 @@ namespace 将棋生主ランクNCV
                 {
                 }
                 if (!busy)
-                    comments = false;
+                    commenting = false;
                 return;
             });
         }
@@ -299,7 +299,7 @@ namespace 将棋生主ランクNCV
                     // for the busy flag, so only one task can find the flag clear and set it.
                     lock (commented_no_list)
                     {
-                        if (comments)
+                        if (commenting)
                         {
                             // While another task is busy, every comment in this batch is recorded as
                             // already handled, so requests arriving during a post are dropped rather
@@ -310,7 +310,7 @@ namespace 将棋生主ランクNCV
                             }
                             return;
                         }
-                        comments = true;
+                        commenting = true;
                     }
                     try
                     {
@@ -333,7 +333,7 @@ namespace 将棋生主ランクNCV
 
                         if (commented)
                         {
-                            comments = false;
+                            commenting = false;
                             return;
                         }
 
@@ -564,7 +564,7 @@ namespace 将棋生主ランクNCV
                     {
                         // Also reached when the task body throws, such as on a failed send, so the busy
                         // flag is never left set.
-                        comments = false;
+                        commenting = false;
                     }
                     return;
                 });
