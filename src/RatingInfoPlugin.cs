@@ -304,9 +304,9 @@ namespace 将棋生主ランクNCV
                             // While another task is busy, every comment in this batch is recorded as
                             // already handled, so requests arriving during a post are dropped rather
                             // than queued.
-                            foreach (NicoLibrary.NicoLiveData.LiveCommentData tmp in e.CommentDataList)
+                            foreach (NicoLibrary.NicoLiveData.LiveCommentData data in e.CommentDataList)
                             {
-                                commented_no_list.Add(tmp.No);
+                                commented_no_list.Add(data.No);
                             }
                             return;
                         }
@@ -321,9 +321,9 @@ namespace 将棋生主ランクNCV
                         bool commented = false;
                         lock (commented_no_list)
                         {
-                            foreach (string tmp in commented_no_list)
+                            foreach (string no in commented_no_list)
                             {
-                                if (tmp == comment_data.No)
+                                if (no == comment_data.No)
                                 {
                                     commented = true;
                                     break;
